@@ -349,30 +349,36 @@ public class MainViewModel : Observable
             // tick starts at 0, so news and players load on the first pass.
             if (tick++ % 3 == 0)   // news/players every ~30s
             {
-                using var doc = await GameClient.FetchApiAsync(Server.Api);
-                if (doc is not null)
+                // A malformed reply (a news item without a title, "news" not an array) must not end
+                // the loop: the rest of it is skipped, and what was read before the error stays.
+                try
                 {
-                    var root = doc.RootElement;
-                    // A missing or non-numeric "online" value gives null, shown as a dash.
-                    Players = root.TryGetProperty("online", out var o) && o.ValueKind == System.Text.Json.JsonValueKind.Number ? o.GetInt32() : null;
-                    if (root.TryGetProperty("news", out var n))
+                    using var doc = await GameClient.FetchApiAsync(Server.Api);
+                    if (doc is not null)
                     {
-                        // The list is replaced only when "news" is present. Otherwise the previous
-                        // items stay.
-                        News.Clear();
-                        // The trailing slash is trimmed and one is added back, so relative URLs
-                        // join with exactly one slash. With no website this is just "/".
-                        var baseUrl = Server.Website?.TrimEnd('/') + "/";
-                        foreach (var a in n.EnumerateArray())
-                            News.Add(new NewsItem
-                            {
-                                Title = a.GetProperty("title").GetString(),
-                                Date = a.TryGetProperty("date", out var d) ? d.GetString() : "",
-                                Excerpt = a.TryGetProperty("excerpt", out var e) ? e.GetString() : "",
-                                Url = a.TryGetProperty("url", out var u) ? baseUrl + u.GetString() : Server.Website,
-                            });
+                        var root = doc.RootElement;
+                        // A missing or non-numeric "online" value gives null, shown as a dash.
+                        Players = root.TryGetProperty("online", out var o) && o.ValueKind == System.Text.Json.JsonValueKind.Number ? o.GetInt32() : null;
+                        if (root.TryGetProperty("news", out var n))
+                        {
+                            // The list is replaced only when "news" is present. Otherwise the previous
+                            // items stay.
+                            News.Clear();
+                            // The trailing slash is trimmed and one is added back, so relative URLs
+                            // join with exactly one slash. With no website this is just "/".
+                            var baseUrl = Server.Website?.TrimEnd('/') + "/";
+                            foreach (var a in n.EnumerateArray())
+                                News.Add(new NewsItem
+                                {
+                                    Title = a.GetProperty("title").GetString(),
+                                    Date = a.TryGetProperty("date", out var d) ? d.GetString() : "",
+                                    Excerpt = a.TryGetProperty("excerpt", out var e) ? e.GetString() : "",
+                                    Url = a.TryGetProperty("url", out var u) ? baseUrl + u.GetString() : Server.Website,
+                                });
+                        }
                     }
                 }
+                catch { }
                 // Recomputed even when the fetch returned nothing.
                 NewsEmpty = News.Count == 0;
             }
