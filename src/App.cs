@@ -12,14 +12,14 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         // Use en-US formatting throughout the UI.
-        var cet = CultureInfo.GetCultureInfo("en-US");
-        CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.DefaultThreadCurrentCulture = cet;
-        System.Threading.Thread.CurrentThread.CurrentCulture = System.Threading.Thread.CurrentThread.CurrentUICulture = cet;
+        var culture = CultureInfo.GetCultureInfo("en-US");
+        CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.DefaultThreadCurrentCulture = culture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = System.Threading.Thread.CurrentThread.CurrentUICulture = culture;
         // WPF bindings format with each element's Language rather than the thread culture, so this
         // override is what makes bound numbers and dates use en-US. OverrideMetadata may run only
         // once per type.
         FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),
-            new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(cet.IetfLanguageTag)));
+            new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(culture.IetfLanguageTag)));
 
         // Don't die silently on an unexpected error: note it in crash.log and keep running.
         DispatcherUnhandledException += (_, ex) =>
