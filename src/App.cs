@@ -43,7 +43,7 @@ public partial class App : Application
 }
 
 /// <summary>Small framework-less converter built from a lambda.</summary>
-public class LambdaConverter(Func<object?, object?> fn) : System.Windows.Data.IValueConverter
+public class LambdaConverter(Func<object?, object?> fn) : IValueConverter
 {
     public object? Convert(object? value, Type t, object? p, CultureInfo c) => fn(value);
     public object? ConvertBack(object? value, Type t, object? p, CultureInfo c) => throw new NotSupportedException();
@@ -54,9 +54,9 @@ public static class Converters
     /// <summary>
     /// Null, whitespace and non-string values all count as empty.
     /// </summary>
-    public static readonly System.Windows.Data.IValueConverter NotEmptyToVisible =
+    public static readonly IValueConverter NotEmptyToVisible =
         new LambdaConverter(v => string.IsNullOrWhiteSpace(v as string) ? Visibility.Collapsed : Visibility.Visible);
 
-    public static readonly System.Windows.Data.IValueConverter Upper =
+    public static readonly IValueConverter Upper =
         new LambdaConverter(v => (v as string)?.ToUpperInvariant());
 }

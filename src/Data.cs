@@ -61,12 +61,12 @@ public class MainViewModel : Observable
     public bool NewsEmpty { get => newsEmpty; set => Set(ref newsEmpty, value); }
 
     public Options Options { get; private set; }
-    public System.Windows.Input.ICommand PlayCmd { get; }
-    public System.Windows.Input.ICommand OpenUrlCmd { get; }
-    public System.Windows.Input.ICommand BrowseCmd { get; }
-    public System.Windows.Input.ICommand SaveSettingsCmd { get; }
-    public System.Windows.Input.ICommand OpenSettingsCmd { get; }
-    public System.Windows.Input.ICommand CloseSettingsCmd { get; }
+    public ICommand PlayCmd { get; }
+    public ICommand OpenUrlCmd { get; }
+    public ICommand BrowseCmd { get; }
+    public ICommand SaveSettingsCmd { get; }
+    public ICommand OpenSettingsCmd { get; }
+    public ICommand CloseSettingsCmd { get; }
 
     private PlayState state;
     private double updateProgress;
