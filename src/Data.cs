@@ -124,7 +124,7 @@ public class MainViewModel : Observable
     /// Values of 1 &lt;&lt; 30 bytes (1073741824) or more show as GB, everything else as MB. For
     /// example, 1500000000 gives "1.4 GB" and 5242880 gives "5.0 MB".
     /// </summary>
-    private static string Mb(double bytes) => bytes >= 1 << 30
+    private static string FormatSize(double bytes) => bytes >= 1 << 30
         ? (bytes / (1 << 30)).ToString("0.0", CultureInfo.InvariantCulture) + " GB"
         : (bytes / (1 << 20)).ToString("0.0", CultureInfo.InvariantCulture) + " MB";
 
@@ -152,13 +152,13 @@ public class MainViewModel : Observable
             // While the game is open nothing is downloaded, and false stops Play from going ahead.
             if (GameClient.IsRunning())
             {
-                UpdateText = $"{changed.Count} {(changed.Count == 1 ? "file" : "files")} to update ({Mb(size)}) – close the game to update";
+                UpdateText = $"{changed.Count} {(changed.Count == 1 ? "file" : "files")} to update ({FormatSize(size)}) – close the game to update";
                 return false;
             }
 
             State = PlayState.Updating; UpdateBusy = true; UpdateProgress = 0;
-            UpdateSub = "0% · " + Mb(size);
-            UpdateText = $"Downloading build {manifest.Version}: {changed.Count} {(changed.Count == 1 ? "file" : "files")} · {Mb(size)}";
+            UpdateSub = "0% · " + FormatSize(size);
+            UpdateText = $"Downloading build {manifest.Version}: {changed.Count} {(changed.Count == 1 ? "file" : "files")} · {FormatSize(size)}";
             // Created on the UI thread, so Progress posts each report back to it and the bound
             // properties can be set directly.
             var prog = new Progress<PatchProgress>(p =>
@@ -167,7 +167,7 @@ public class MainViewModel : Observable
                 // MB of Total 100 MB gives 0.25, shown as "25%".
                 UpdateProgress = p.Total == 0 ? 1 : (double)p.Done / p.Total;
                 UpdateText = $"Downloading {p.Index}/{p.Count} · {Path.GetFileName(p.File)}";
-                UpdateSub = $"{UpdateProgress.ToString("0%", CultureInfo.InvariantCulture)} · {Mb(p.Done)} / {Mb(p.Total)} · {Mb(p.BytesPerSec)}/s";
+                UpdateSub = $"{UpdateProgress.ToString("0%", CultureInfo.InvariantCulture)} · {FormatSize(p.Done)} / {FormatSize(p.Total)} · {FormatSize(p.BytesPerSec)}/s";
             });
             await Patcher.DownloadAsync(Server.Patch, Options.ClientDir, changed, prog);
             UpdateProgress = 1;
